@@ -1,8 +1,6 @@
 /*
  * Stand-in for the game's types that the add-on touches, doing plainly what the game must for its
- * jobs: an 8 x 4 inventory, loads that move items outside the width, the drop of invalid items,
- * cells labelled 1-8, graves, containers stored in their object's data. Patched methods are not
- * inlined, so a patch reaches every caller.
+ * jobs. Patched methods are not inlined, so a patch reaches every caller.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -17,16 +15,15 @@ public struct Vector2i
 
 public class ItemDrop
 {
-    /// <summary>Items lying in the world beside the player.</summary>
+    // Items lying in the world beside the player.
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData;
 
     public class ItemData
     {
-        public string m_name;
+        public string m_name = "";
         public bool m_equipped;
         public Vector2i m_gridPos;
-        /// <summary>Saved with the item.</summary>
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     }
 }
@@ -46,7 +43,7 @@ public class Inventory
     public int GetHeight() { return m_height; }
     public ItemDrop.ItemData GetItemAt(int x, int y) { return m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y); }
 
-    /// <summary>The game's hotbar is the first 8 cells of row 0.</summary>
+    // The game's hotbar is the first 8 cells of row 0.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<ItemDrop.ItemData> GetHotbar(bool includeEmpty)
     {
@@ -74,7 +71,7 @@ public class Inventory
         }
     }
 
-    /// <summary>An item whose cell lies outside the width goes to the first free cell, or is lost.</summary>
+    // An item whose cell lies outside the width goes to the first free cell, or is lost.
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
@@ -102,14 +99,13 @@ public class Humanoid : MonoBehaviour
 
     public Inventory GetInventory() { return m_inventory; }
 
-    /// <summary>Drops the item beside the player.</summary>
     public void DropItem(Inventory inventory, ItemDrop.ItemData item)
     {
         inventory.m_inventory.Remove(item);
         ItemDrop.s_instances.Add(new ItemDrop { m_itemData = item });
     }
 
-    /// <summary>Drops every item whose cell lies outside the inventory.</summary>
+    // Drops every item whose cell lies outside the inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropInvalidItems()
     {
@@ -121,7 +117,7 @@ public class Humanoid : MonoBehaviour
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    /// <summary>Set while a menu, the chat or the console holds the keys.</summary>
+    // Set while a menu, the chat or the console holds the keys.
     public static bool m_menuOpen;
 
     public void Awake() { m_inventory = new Inventory(8, 4); }
@@ -133,7 +129,7 @@ public class Player : Humanoid
 
     public bool TakeInput() { return !m_menuOpen; }
 
-    /// <summary>Slot is 1-based: the item of row-0 cell slot-1 is equipped, or put away again.</summary>
+    // Slot is 1-based: the item of row-0 cell slot-1 is equipped, or put away again.
     public void UseHotbarItem(int slot)
     {
         var item = m_inventory.GetItemAt(slot - 1, 0);
@@ -150,7 +146,7 @@ public class Player : Humanoid
         DropInvalidItems();
     }
 
-    /// <summary>The player dies: a grave takes the items in their cells.</summary>
+    // The player dies: a grave takes the items in their cells.
     public TombStone CreateTombStone()
     {
         var go = new GameObject("Player_tombstone");
@@ -174,7 +170,7 @@ public class HotkeyBar
         public GameObject m_go;
     }
 
-    /// <summary>One element per row-0 cell of the player's width.</summary>
+    // One element per row-0 cell of the player's width.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateIcons(Player player)
     {
@@ -191,7 +187,7 @@ public class InventoryGrid
     public List<GameObject> m_elements = new List<GameObject>();
     public float m_elementSpace = 70f;
 
-    /// <summary>A cell with its "binding" label; the game labels the first 8.</summary>
+    // A cell with its "binding" label; the game labels the first 8.
     internal static GameObject Element(int index)
     {
         var go = new GameObject("element");
@@ -201,7 +197,6 @@ public class InventoryGrid
         return go;
     }
 
-    /// <summary>One element per cell, row by row.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
@@ -214,7 +209,7 @@ public class InventoryGrid
 
 public class InventoryGui
 {
-    /// <summary>The container panel, sized for 8 columns.</summary>
+    // The container panel, sized for 8 columns.
     public RectTransform m_container = new RectTransform { sizeDelta = new Vector2(570f, 340f) };
     public InventoryGrid m_containerGrid = new InventoryGrid();
     public Container m_currentContainer;
@@ -228,7 +223,7 @@ public class Container : MonoBehaviour
     public int m_width = 8, m_height = 4;
     public Inventory m_inventory;
     public ZNetView m_nview;
-    /// <summary>The data revision last read; -1 before the first Load.</summary>
+    // The data revision last read; -1 before the first Load.
     public int m_lastRevision = -1;
 
     public void Awake()
@@ -237,7 +232,7 @@ public class Container : MonoBehaviour
         m_inventory = new Inventory(m_width, m_height);
     }
 
-    /// <summary>Reads the stored items when the object's data changed since the last read.</summary>
+    // Reads the stored items when the object's data changed since the last read.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load()
     {
@@ -256,7 +251,7 @@ public class Container : MonoBehaviour
         m_lastRevision = ++zdo.DataRevision;
     }
 
-    /// <summary>The object as the world loads it again: the prefab's inventory, then its stored items.</summary>
+    // The object as the world loads it again: the prefab's inventory, then its stored items.
     public void Respawn()
     {
         m_inventory = new Inventory(m_width, m_height);

@@ -1,8 +1,6 @@
 /*
- * Stand-in for the game's network and input layer: packages, object data, the session (ZNet) with
- * its peers, the routed RPC and the keys. There is no real network: ZRoutedRpc keeps handlers by
- * name, puts each invoked call in an outbox that the host side hands on, and delivers an incoming
- * call to its handler. ZInput holds the keys and gamepad state that the host sets for a frame.
+ * Stand-in for the game's network and input: packages, object data, the session and the routed
+ * RPC, with no real network (an outbox of calls sent, Deliver for one arriving), and the keys.
  */
 using System;
 using System.Collections.Generic;
@@ -13,28 +11,18 @@ using UnityEngine;
 public class ZPackage
 {
     readonly MemoryStream stream;
-    readonly BinaryWriter writer;
-    readonly BinaryReader reader;
 
-    public ZPackage() : this(new byte[0]) { }
+    public ZPackage() { stream = new MemoryStream(); }
+    public ZPackage(byte[] data) { stream = new MemoryStream(data); }
 
-    public ZPackage(byte[] data)
-    {
-        stream = new MemoryStream();
-        stream.Write(data, 0, data.Length);
-        stream.Position = 0;
-        writer = new BinaryWriter(stream);
-        reader = new BinaryReader(stream);
-    }
-
-    public void Write(int value) { writer.Write(value); }
-    public void Write(string value) { writer.Write(value); }
-    public int ReadInt() { return reader.ReadInt32(); }
-    public string ReadString() { return reader.ReadString(); }
+    public void Write(int value) { new BinaryWriter(stream).Write(value); }
+    public void Write(string value) { new BinaryWriter(stream).Write(value); }
+    public int ReadInt() { return new BinaryReader(stream).ReadInt32(); }
+    public string ReadString() { return new BinaryReader(stream).ReadString(); }
     public byte[] GetArray() { return stream.ToArray(); }
 }
 
-/// <summary>An object's stored data: the container's items and their revision.</summary>
+// An object's stored data: the container's items and their revision.
 public class ZDO
 {
     public int DataRevision;
@@ -59,7 +47,7 @@ public class ZNetPeer
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    /// <summary>Set by the host before a session starts: 0 makes it the server, else the server's uid.</summary>
+    // Set by the host before a session starts: 0 makes it the server, else the server's uid.
     public static long m_serverUid;
     bool server;
     readonly List<ZNetPeer> peers = new List<ZNetPeer>();
@@ -82,7 +70,7 @@ public class ZNet : MonoBehaviour
 
     public ZNetPeer GetPeer(ZRpc rpc) { return peers.Find(p => p.m_rpc == rpc); }
 
-    /// <summary>A joining peer's info reaches the server, which takes it in.</summary>
+    // A joining peer's info reaches the server, which takes it in.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_PeerInfo(ZRpc rpc, long uid)
     {
@@ -93,7 +81,7 @@ public class ZNet : MonoBehaviour
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
-    /// <summary>Calls sent, in order, for the host to hand on: target (0 for all), method, arguments.</summary>
+    // Calls sent, in order, for the host to hand on: target (0 for all), method, arguments.
     public readonly List<(long target, string method, object[] args)> m_outbox = new List<(long, string, object[])>();
     readonly Dictionary<string, Action<long, object[]>> functions = new Dictionary<string, Action<long, object[]>>();
     readonly long serverUid;
@@ -109,7 +97,7 @@ public class ZRoutedRpc
         m_outbox.Add((targetPeerID, methodName, parameters));
     }
 
-    /// <summary>A call arrives from a peer and goes to the handler of its name, if any.</summary>
+    // A call arrives from a peer and goes to the handler of its name, if any.
     public void Deliver(long sender, string methodName, params object[] parameters)
     {
         if (functions.TryGetValue(methodName, out var f)) f(sender, parameters);
@@ -120,7 +108,7 @@ public class ZRoutedRpc
 
 public static class ZInput
 {
-    /// <summary>Keys that went down this frame; the host clears them after it.</summary>
+    // Keys that went down this frame; the host clears them after it.
     public static readonly HashSet<KeyCode> m_keysDown = new HashSet<KeyCode>();
     public static bool m_gamepadActive;
 
