@@ -116,22 +116,13 @@ public sealed class ConfigDescription
 
 public abstract class AcceptableValueBase
 {
-    public abstract object Clamp(object value);
+    internal Func<object, object> Clamp;
 }
 
 public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    readonly T min, max;
-
     public AcceptableValueRange(T minValue, T maxValue)
     {
-        min = minValue;
-        max = maxValue;
-    }
-
-    public override object Clamp(object value)
-    {
-        var v = (T)value;
-        return v.CompareTo(min) < 0 ? min : v.CompareTo(max) > 0 ? max : v;
+        Clamp = v => ((T)v).CompareTo(minValue) < 0 ? minValue : ((T)v).CompareTo(maxValue) > 0 ? maxValue : v;
     }
 }

@@ -101,7 +101,7 @@ public static class Time
 
 public static class Mathf
 {
-    public static int Clamp(int value, int min, int max) { return value < min ? min : value > max ? max : value; }
+    public static int Clamp(int value, int min, int max) { return System.Math.Max(min, System.Math.Min(max, value)); }
 }
 
 public struct Vector2
