@@ -1,6 +1,6 @@
 /*
- * What the loader and the game do around each test: a fresh config folder, the plug-in loaded on a
- * GameObject, a session and a spawned local player; frames run by hand and the log caught.
+ * What the loader and the game do around each test: a fresh config folder, the plug-in loaded, a
+ * session and a local player; frames run by hand and the log caught.
  */
 using System;
 using System.IO;

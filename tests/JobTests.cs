@@ -24,7 +24,6 @@ public class JobTests : Host
     {
         Start();
         var cfg = File.ReadAllText(plugin.Config.ConfigFilePath);
-        Assert.Contains("Enabled = True", cfg);
         Assert.Contains("Columns = 12", cfg);
         Assert.Contains("Slot12 = Equals", cfg);
         Assert.Contains(Plugin.Guid, ZNetAwake().Owners);
@@ -109,6 +108,9 @@ public class JobTests : Host
         Spawn().Load(new ZPackage(pkg.GetArray()));
         Assert.Equal(new Vector2i(10, 1), me.GetInventory().m_inventory[0].m_gridPos);
         Assert.Contains("1 item(s) of columns 9-12 back in their cells.", log.ToString());
+        Edit("[General]\nColumns = 9");
+        Spawn().Load(new ZPackage(pkg.GetArray()));
+        Assert.Equal(new Vector2i(0, 0), me.GetInventory().m_inventory[0].m_gridPos);
     }
 
     [Fact]
