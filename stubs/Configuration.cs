@@ -33,7 +33,7 @@ public sealed class ConfigFile
     {
         var entry = new ConfigEntry<T>(defaultValue, description.AcceptableValues);
         entries[section + "/" + key] = entry;
-        Reload();
+        if (values.TryGetValue(section + "/" + key, out string text)) entry.SetText(text);
         foreach (var pair in entries) values[pair.Key] = pair.Value.Text;
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
         File.WriteAllLines(ConfigFilePath, values.GroupBy(v => v.Key.Split('/')[0])
