@@ -7,6 +7,7 @@
  * and solo play always use local values.
  */
 using System;
+using HarmonyLib;
 using UnityEngine;
 
 namespace NumberRow
@@ -129,25 +130,25 @@ namespace NumberRow
         }
     }
 
-    [HarmonyLib.HarmonyPatch]
+    [HarmonyPatch]
     internal static class HostSyncHooks
     {
-        [HarmonyLib.HarmonyPostfix]
-        [HarmonyLib.HarmonyPatch(typeof(ZNet), nameof(ZNet.Awake))]
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(ZNet), nameof(ZNet.Awake))]
         static void Session()
         {
             HostSync.Register();
         }
 
-        [HarmonyLib.HarmonyPostfix]
-        [HarmonyLib.HarmonyPatch(typeof(ZNet), nameof(ZNet.OnDestroy))]
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(ZNet), nameof(ZNet.OnDestroy))]
         static void Left()
         {
             HostSync.Forget();
         }
 
-        [HarmonyLib.HarmonyPostfix]
-        [HarmonyLib.HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
         static void Joined(ZNet __instance, ZRpc rpc)
         {
             // Runs after the game has handled a peer's info on the server, giving each joining
@@ -158,8 +159,8 @@ namespace NumberRow
             if (peer != null && peer.m_uid != 0) HostSync.Send(peer.m_uid);
         }
 
-        [HarmonyLib.HarmonyPostfix]
-        [HarmonyLib.HarmonyPatch(typeof(Player), nameof(Player.OnSpawned))]
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(Player), nameof(Player.OnSpawned))]
         static void Spawned(Player __instance)
         {
             // Other players' spawns are ignored, and AskOnce itself stops once the host has
