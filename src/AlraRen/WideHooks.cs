@@ -24,7 +24,7 @@ namespace AlraRen
         static bool chestBroken;
 
         [HarmonyPostfix]
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         [HarmonyPatch(typeof(Player), "Awake")]
         static void Awake(Player __instance)
         {
@@ -167,7 +167,7 @@ namespace AlraRen
         }
 
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         [HarmonyPatch(typeof(Player), "Save")]
         static void Saving(Player __instance)
         {
@@ -215,7 +215,7 @@ namespace AlraRen
         }
 
         [HarmonyPostfix]
-        [HarmonyPriority(0)]
+        [HarmonyPriority(Priority.Last)]
         [HarmonyPatch(typeof(Player), "Load")]
         static void Settled(Player __instance)
         {
