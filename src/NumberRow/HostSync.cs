@@ -51,13 +51,13 @@ namespace NumberRow
         {
             on = false;
             columns = 8;
-            var bar = (text ?? "").Split('|');
+            var parts = (text ?? "").Split('|');
             // Exactly two parts, a first part of "0" or "1", and a count from 8 to 12. "1|10"
             // gives on with 10 columns, while "1|13" or "2|10" returns false with the defaults off
             // and 8.
-            if (bar.Length != 2 || (bar[0] != "0" && bar[0] != "1") || !int.TryParse(bar[1], out int count) || count < 8 || count > 12)
+            if (parts.Length != 2 || (parts[0] != "0" && parts[0] != "1") || !int.TryParse(parts[1], out int count) || count < 8 || count > 12)
                 return false;
-            on = bar[0] == "1";
+            on = parts[0] == "1";
             columns = count;
             return true;
         }
