@@ -31,10 +31,11 @@ public sealed class ConfigFile
     // Takes the file's value when it has one, then writes the file.
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
     {
+        string name = section + "/" + key;
         var entry = new ConfigEntry<T>(defaultValue, description.AcceptableValues);
-        entries[section + "/" + key] = entry;
-        if (values.TryGetValue(section + "/" + key, out string text)) entry.SetText(text);
-        foreach (var pair in entries) values[pair.Key] = pair.Value.Text;
+        entries[name] = entry;
+        if (values.TryGetValue(name, out string text)) entry.SetText(text);
+        values[name] = entry.Text;
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
         File.WriteAllLines(ConfigFilePath, values.GroupBy(v => v.Key.Split('/')[0])
             .SelectMany(g => g.Select(v => v.Key.Split('/')[1] + " = " + v.Value).Prepend("[" + g.Key + "]")));
